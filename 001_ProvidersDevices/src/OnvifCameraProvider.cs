@@ -65,7 +65,7 @@ namespace Providers.Devices
                 AppLogging.LogError<OnvifCameraProvider>($"Camera/discovery throws an {e.Message}.");
                 throw new AgentException(State.InternalServerError, $"failed to discover ONVIF cameras:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<DiscoveryResponse[]> DiscoverCameraAsync(uint duration)
@@ -136,7 +136,7 @@ namespace Providers.Devices
 
                 throw new AgentException(State.InternalServerError, $"failed to get mediaprofiles:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<ProfileInfo[]> GetMediaProfilesAsync(RequestPayload requestPayload)
@@ -207,7 +207,7 @@ namespace Providers.Devices
                 throw new AgentException(State.Unknown, $"failed to get RTSP Uri information:{e}");
             }
 
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);          
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));          
         }
 
         private async Task<string> GetStreamUriAsync(Uri uri, string username, string password, string mediaprofiletoken)
@@ -280,7 +280,7 @@ namespace Providers.Devices
                 AppLogging.LogError<OnvifCameraProvider>($"cramera/dnsinfo throws an {e.Message}");
                 throw new AgentException(State.InternalServerError, $"failed to get the requested DNS information:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<DNSInfo> GetDNSInfoAsync(Uri uri, string userName, string password)
@@ -356,7 +356,7 @@ namespace Providers.Devices
                 AppLogging.LogError<OnvifCameraProvider>($"cramera/deviceinfo throws an {e.Message}");
                 throw new AgentException(State.InternalServerError, $"failed to get the requested DNS information:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<DeviceInformation> GetDeviceInfoAsync(Uri uri, string userName, string password)
@@ -435,7 +435,7 @@ namespace Providers.Devices
 
                 throw new AgentException(State.InternalServerError, $"failed to get the video source configurations from the device:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<SourceConfig[]> GetVideoSourceConfigurations(Uri uri, string userName, string password)
@@ -515,7 +515,7 @@ namespace Providers.Devices
 
                 throw new AgentException(State.InternalServerError, $"failed to get the video source configuration from the device:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<SourceConfig> GetVideoSourceConfiguration(Uri uri, string userName, string password, string videoSourceToken)
@@ -596,7 +596,7 @@ namespace Providers.Devices
                 AppLogging.LogError<OnvifCameraProvider>($"cramera/snapshot throws an {e.Message}");
                 throw new AgentException(State.InternalServerError, $"failed to get the video source configuration from the device:{e}");
             }
-            return RequestHelper.CreateAgentResponse(State.Ok, responseBody);
+            return RequestHelper.CreateAgentResponse(State.Ok, JsonSerializer.Deserialize<JsonElement>(responseBody));
         }
 
         private async Task<string> GetSnapshotBase64StringAsync(Uri uri, string userName, string password,string mediaProfileToken)

@@ -1,9 +1,7 @@
 using Microsoft.AzurePercept.Agents.Common;
-using Microsoft.AzurePercept.Agents.Core.Methods.Device;
 using Microsoft.AzurePercept.Agents.Core.Models;
 using Microsoft.AzurePercept.Agents.Core.Observability;
 using Microsoft.AzurePercept.Agents.Core.Providers;
-using Microsoft.AzurePercept.Agents.Core.Providers.Cameras;
 using Microsoft.AzurePercept.Agents.Core.Providers.Devices;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,8 @@
 using Microsoft.AzurePercept.Agents.Common;
-using Microsoft.AzurePercept.Agents.Core.Methods.Device;
 using Microsoft.AzurePercept.Agents.Core.Providers;
 using Microsoft.AzurePercept.Agents.Core.Providers.Devices;
 using System.Collections.Generic;
 using Core.Providers.Devices;
-using Microsoft.AzurePercept.Agents.Core.Providers.Cameras;
 
 
 namespace Microsoft.AzurePercept.Agents.Core.Managers

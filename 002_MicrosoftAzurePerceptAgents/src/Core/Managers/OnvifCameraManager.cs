@@ -3,7 +3,6 @@ using Microsoft.AzurePercept.Agents.Core.Managers;
 using Microsoft.AzurePercept.Agents.Core.Models;
 using Microsoft.AzurePercept.Agents.Core.Observability;
 using Microsoft.AzurePercept.Agents.Core.Providers;
-using Microsoft.AzurePercept.Agents.Core.Providers.Cameras;
 using System;
 using System.Collections.Generic;
 
@@ -32,21 +31,21 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnDiscoverCameras(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
         public AgentResponse OnGetMediaProfiles(AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetMediaProfiles(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
         public AgentResponse OnGetRTSPStreamUri(AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetRTSPStreamUri(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
 
@@ -54,34 +53,34 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetDNS(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
         internal AgentResponse OnGetDeviceInfo( AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetDeviceInfo(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
         internal AgentResponse OnGetVideoSourceConfigs(AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetVideoSourceConfigs(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
         internal AgentResponse OnGetVideoSourceConfig(AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetVideoSourceConfig(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
 
         internal AgentResponse OnGetSnapShot( AgentRequest request)
         {
             AppLogging.StartActivityTrace(request.Route);
             var result = this.onvifCameraProvider.OnGetSnapShot(request);
-            return RequestHelper.CreateAgentResponse(Common.State.Ok, result);
+            return result;
         }
     }
 }
