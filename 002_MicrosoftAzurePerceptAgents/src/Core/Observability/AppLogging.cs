@@ -48,9 +48,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Observability
                 }
             }).AddMyLogger();
 
-            var previous = _factory;
             _factory = factory;
-            previous.Dispose();
             return factory;
         }
     }
