@@ -2,6 +2,7 @@
  * The device-information, logging and IoT Edge config jobs, and the agent's error paths.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -108,7 +109,19 @@ namespace Agents.Tests
         public void IoTEdgeConfigIsReadFromTomlAndYaml()
         {
             var manager = new AzureIoTEdgeConfigManager();
-            var manual = manager.ParseTomlConfig(Write("[provisioning]\nsource = \"manual\"\nconnection_string = \"HostName=hub.test;DeviceId=edge1;SharedAccessKey=a2V5\"\n"));
+            // The system config file is one the agent may only read: read-only, and immutable, as root ignores the mode.
+            var systemConfig = Write("[provisioning]\nsource = \"manual\"\nconnection_string = \"HostName=hub.test;DeviceId=edge1;SharedAccessKey=a2V5\"\n");
+            File.SetUnixFileMode(systemConfig, UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+            Process.Start("chattr", new[] { "+i", systemConfig }).WaitForExit();
+            AzureIoTEdgeConfigManager manual;
+            try
+            {
+                manual = manager.ParseTomlConfig(systemConfig);
+            }
+            finally
+            {
+                Process.Start("chattr", new[] { "-i", systemConfig }).WaitForExit();
+            }
             Assert.Equal("manual", manual.Provisioning.Source);
             Assert.Equal("HostName=hub.test;DeviceId=edge1;SharedAccessKey=a2V5", manual.Provisioning.ConnectionString);
 

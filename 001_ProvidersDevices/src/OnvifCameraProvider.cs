@@ -25,6 +25,9 @@ namespace Providers.Devices
 {    
     public class OnvifCameraProvider : IProvider, IOnvifCameraProvider
     {
+        // One semaphore for every call, so the limit holds across concurrent requests.
+        private static SemaphoreSlim _mutex;
+
         public void Init(ProviderConfig config){ }
 
         public AgentResponse OnDiscoverCameras(AgentRequest agentRequest)
@@ -74,7 +77,7 @@ namespace Providers.Devices
             int retryCount = 3;
             int delayMS = 50;
             int maxQueueCount = 3;
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
 
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             List <DiscoveryResponse> result = new List<DiscoveryResponse>();
@@ -145,7 +148,7 @@ namespace Providers.Devices
             int retryCount = 3;
             int delayMS = 50;
             int maxQueueCount = 3;
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
             ProfileInfo[] mediaProfileInfos = null;
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
 
@@ -216,7 +219,7 @@ namespace Providers.Devices
             int retryCount = 3;
             int delayMS = 50;
             int maxQueueCount = 3;
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
             string streamUri = string.Empty;
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
 
@@ -290,7 +293,7 @@ namespace Providers.Devices
             int delayMS = 50;
             int maxQueueCount = 3;
             DNSInfo info;
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
 
 
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
@@ -367,7 +370,7 @@ namespace Providers.Devices
             int maxQueueCount = 3;
             DeviceInformation deviceInformation;
 
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
 
 
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
@@ -445,7 +448,7 @@ namespace Providers.Devices
             int delayMS = 50;
             int maxQueueCount = 3;
 
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             SourceConfig[] videoSourceConfigs = null;
 
@@ -526,7 +529,7 @@ namespace Providers.Devices
             int maxQueueCount = 3;
             SourceConfig videoSourceConfig;
 
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             videoSourceConfig = new SourceConfig();
 
@@ -607,7 +610,7 @@ namespace Providers.Devices
             int maxQueueCount = 3;
             string resizedBase64String = string.Empty;
 
-            var mutex = new SemaphoreSlim(maxConcurrency, maxQueueCount);
+            var mutex = LazyInitializer.EnsureInitialized(ref _mutex, () => new SemaphoreSlim(maxConcurrency, maxQueueCount));
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
 
             Action GetSnapshotUriAction = () =>

@@ -101,7 +101,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
                 AzureIoTEdgeConfigManager config = new AzureIoTEdgeConfigManager();
                 config.Provisioning = new IoTEdgeProvisionConfig();
 
-                using (FileStream fileStream = new FileStream(tomlPath, FileMode.Open))
+                using (FileStream fileStream = new FileStream(tomlPath, FileMode.Open, FileAccess.Read))
                 {
                     var bytes = new byte[fileStream.Length];
                     fileStream.Read(bytes, 0, bytes.Length);

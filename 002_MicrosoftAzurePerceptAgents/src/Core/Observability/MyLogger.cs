@@ -1,6 +1,6 @@
 /*
- * Writes every log call to the console as one line holding the local time and the state object.
- * Level, event id, exception and formatter are all ignored, and scopes do nothing.
+ * Writes every log call to the console as one line holding the local time and the state object,
+ * followed by the exception, if any. Level, event id and formatter are ignored, and scopes do nothing.
  */
 namespace Microsoft.AzurePercept.Agents.Core.Observability
 {
@@ -13,7 +13,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Observability
         {
             // The format pads the time to 12 columns and the tag to 20, so for example
             // 14:03:22.105 fills 12 characters before the state text.
-            Console.WriteLine("{0,-12} {1,-20} {2}", DateTime.Now.ToString("HH:mm:ss.fff"), " [NEED_CALLING_METHOD_NAME_HERE]", state);
+            Console.WriteLine("{0,-12} {1,-20} {2}{3}", DateTime.Now.ToString("HH:mm:ss.fff"), " [NEED_CALLING_METHOD_NAME_HERE]", state, exception == null ? "" : Environment.NewLine + exception);
         }
 
         public bool IsEnabled(LogLevel logLevel)

@@ -114,7 +114,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Observability
                 // IsEnableAzureMonitor false and LogLevel "Debug".
                 exporterConfig.BackendUrl = fileObj.ContainsKey("appInsightConnectionStr") ? (string)fileObj["appInsightConnectionStr"] : "";
                 exporterConfig.IsEnableAzureMonitor = fileObj.ContainsKey("enableAzureMonitor") ? (bool)fileObj["enableAzureMonitor"] : false;
-                exporterConfig.LogLevel = fileObj.ContainsKey("logLevel") ? (string)fileObj["logLevel"][exporterConfig.LogLevelAppName] : "Information";
+                exporterConfig.LogLevel = fileObj.ContainsKey("logLevel") ? (string)fileObj["logLevel"][exporterConfig.LogLevelAppName] ?? "Information" : "Information";
             }
             catch (Exception ex)
             {
