@@ -81,11 +81,11 @@ namespace Providers.Devices
 
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             List <DiscoveryResponse> result = new List<DiscoveryResponse>();
-            DiscoveryResponse[] discoveryRsults = result.ToArray();
+            DiscoveryResponse[] discoveryResults = result.ToArray();
 
             Action DiscoverCameraAction = () =>
             {
-                discoveryRsults = DiscoveryClient.FindTaskAsync(duration).Result;
+                discoveryResults = DiscoveryClient.FindTaskAsync(duration).Result;
 
                 return;
             };
@@ -94,14 +94,14 @@ namespace Providers.Devices
             try
             {
                 retryPolicy.Execute(DiscoverCameraAction);
-                AppLogging.LogInformation<OnvifCameraProvider>($"Discovered result:" + JsonSerializer.Serialize(discoveryRsults)+".");
+                AppLogging.LogInformation<OnvifCameraProvider>($"Discovered result:" + JsonSerializer.Serialize(discoveryResults)+".");
             }
             finally
             {
                 mutex.Release();
             }
 
-            return discoveryRsults;
+            return discoveryResults;
         }
 
         public AgentResponse OnGetMediaProfiles(AgentRequest request)
@@ -197,11 +197,11 @@ namespace Providers.Devices
             {
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetStreamUri operation was called.");
                 Uri iPAddressUri = new Uri(mediaProfilePayload.uri);
-                var getRTSPStreamUriTake = Task.WhenAll(this.GetStreamUriAsync(iPAddressUri, mediaProfilePayload.username, mediaProfilePayload.password, mediaProfilePayload.mediaprofiletoken));
+                var getRTSPStreamUriTask = Task.WhenAll(this.GetStreamUriAsync(iPAddressUri, mediaProfilePayload.username, mediaProfilePayload.password, mediaProfilePayload.mediaprofiletoken));
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetStreamUri operation finished");
 
 
-                responseBody = JsonSerializer.Serialize(getRTSPStreamUriTake.Result.First(), jsonOption);
+                responseBody = JsonSerializer.Serialize(getRTSPStreamUriTask.Result.First(), jsonOption);
                 AppLogging.LogInformation<OnvifCameraProvider>("Camera/rtspstreamuri finished");
             }
             catch (Exception e)
@@ -423,12 +423,12 @@ namespace Providers.Devices
             try
             {
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetVideoSourceConfigurations operation was called");
-                var getVideoSourceConfigsTake = Task.WhenAll(this.GetVideoSourceConfigurations(iPAddressUri, userName, password));
+                var getVideoSourceConfigsTask = Task.WhenAll(this.GetVideoSourceConfigurations(iPAddressUri, userName, password));
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetVideoSourceConfigurations operation finished");
 
-                if (!string.IsNullOrEmpty(getVideoSourceConfigsTake.Result.ToString()))
+                if (!string.IsNullOrEmpty(getVideoSourceConfigsTask.Result.ToString()))
                 {
-                    responseBody = JsonSerializer.Serialize(getVideoSourceConfigsTake.Result.First(), jsonOption);
+                    responseBody = JsonSerializer.Serialize(getVideoSourceConfigsTask.Result.First(), jsonOption);
                 }
                 AppLogging.LogInformation<OnvifCameraProvider>("cramera/videosourceconfigs finished");
             }
@@ -452,7 +452,7 @@ namespace Providers.Devices
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             SourceConfig[] videoSourceConfigs = null;
 
-            Action GetDeviceInfoAction = () =>
+            Action GetVideoSourceConfigsAction = () =>
             {
                 CameraManager c = CameraManager.CreateCameraManager(uri, userName, password).Result;
                 MediaClientController mediaController = c.CreateMediaController();
@@ -466,7 +466,7 @@ namespace Providers.Devices
             await mutex.WaitAsync().ConfigureAwait(false);
             try
             {
-                retryPolicy.Execute(GetDeviceInfoAction);
+                retryPolicy.Execute(GetVideoSourceConfigsAction);
                 AppLogging.LogInformation<OnvifCameraProvider>($"VideoSource Configs:{videoSourceConfigs}");
             }
             finally
@@ -503,12 +503,12 @@ namespace Providers.Devices
             try
             {
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetVideoSourceConfiguration operation was called");
-                var getVideoSourceConfigTake = Task.WhenAll(this.GetVideoSourceConfiguration(iPAddressUri, userName, password, videoSourceToken));
+                var getVideoSourceConfigTask = Task.WhenAll(this.GetVideoSourceConfiguration(iPAddressUri, userName, password, videoSourceToken));
                 AppLogging.LogInformation<OnvifCameraProvider>("ONVIF GetVideoSourceConfiguration operation finished");
 
-                if (!string.IsNullOrEmpty(getVideoSourceConfigTake.Result.ToString()))
+                if (!string.IsNullOrEmpty(getVideoSourceConfigTask.Result.ToString()))
                 {
-                    responseBody = JsonSerializer.Serialize(getVideoSourceConfigTake.Result.First(), jsonOption);
+                    responseBody = JsonSerializer.Serialize(getVideoSourceConfigTask.Result.First(), jsonOption);
                 }
                 AppLogging.LogInformation<OnvifCameraProvider>("cramera/videosourceconfig finished");
             }
@@ -533,7 +533,7 @@ namespace Providers.Devices
             var retryPolicy = this.CreateRetryPolicy(delayMS, retryCount);
             videoSourceConfig = new SourceConfig();
 
-            Action GetDeviceInfoAction = () =>
+            Action GetVideoSourceConfigAction = () =>
             {
                 CameraManager c = CameraManager.CreateCameraManager(uri, userName, password).Result;
                 MediaClientController mediaController = c.CreateMediaController();
@@ -547,7 +547,7 @@ namespace Providers.Devices
             await mutex.WaitAsync().ConfigureAwait(false);
             try
             {
-                retryPolicy.Execute(GetDeviceInfoAction);
+                retryPolicy.Execute(GetVideoSourceConfigAction);
                 AppLogging.LogInformation<OnvifCameraProvider>($"VideoSource Configs:{videoSourceConfig}");
             }
             finally

@@ -10,7 +10,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Agents
 {
     public abstract class AgentBase
     {
-        protected Func<AgentRequest, AgentRequest> myPrecessor = null;
+        protected Func<AgentRequest, AgentRequest> myPreProcessor = null;
         protected Func<AgentResponse, AgentResponse> myPostProcessor = null;
         protected List<IManager> myManagers = null;
 
@@ -18,9 +18,9 @@ namespace Microsoft.AzurePercept.Agents.Core.Agents
         {
             RouteHandler routeHandler = new();
 
-            if (myPrecessor != null)
+            if (myPreProcessor != null)
             {
-                routeHandler.Pre = myPrecessor;
+                routeHandler.Pre = myPreProcessor;
             }
 
             if (myPostProcessor != null)
