@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Tomlyn;
 using Tomlyn.Model;
+using YamlDotNet.RepresentationModel;
 
 namespace Microsoft.AzurePercept.Agents.Core.Managers
 {
@@ -55,9 +56,9 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
 
                 using (StreamReader streamReader = new StreamReader(yamlPath))
                 {
-                    var input = new YamlDotNet.RepresentationModel.YamlStream();
+                    var input = new YamlStream();
                     input.Load(streamReader);
-                    foreach (var setting in ((YamlDotNet.RepresentationModel.YamlMappingNode)((YamlDotNet.RepresentationModel.YamlMappingNode)input.Documents[0].RootNode).Children[new YamlDotNet.RepresentationModel.YamlScalarNode("provisioning")]).Children)
+                    foreach (var setting in ((YamlMappingNode)((YamlMappingNode)input.Documents[0].RootNode).Children[new YamlScalarNode("provisioning")]).Children)
                     {
                         switch ((string)setting.Key)
                         {
@@ -74,7 +75,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
                                 config.Provisioning.IdScope = (string)setting.Value;
                                 break;
                             case "attestation":
-                                var attestation = (YamlDotNet.RepresentationModel.YamlMappingNode)setting.Value;
+                                var attestation = (YamlMappingNode)setting.Value;
                                 config.Provisioning.Method = (string)attestation["method"];
                                 config.Provisioning.RegistrationId = (string)attestation["registration_id"];
                                 config.Provisioning.SymmetricKey = (string)attestation["symmetric_key"];
@@ -105,7 +106,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
                 {
                     var bytes = new byte[fileStream.Length];
                     fileStream.Read(bytes, 0, bytes.Length);
-                    var settings = (TomlTable)((TomlTable)Toml.ToModel(Toml.Parse(bytes)))["provisioning"];
+                    var settings = (TomlTable)Toml.ToModel(Toml.Parse(bytes))["provisioning"];
                     var source = (string)settings["source"];
                     switch (source)
                     {

@@ -3,6 +3,7 @@ using Microsoft.AzurePercept.Agents.Core.Managers;
 using Microsoft.AzurePercept.Agents.Core.Models;
 using Microsoft.AzurePercept.Agents.Core.Observability;
 using Microsoft.AzurePercept.Agents.Core.Providers;
+using Core.Providers.Devices;
 using System;
 using System.Collections.Generic;
 
@@ -10,7 +11,7 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
 {
     public class OnvifCameraManager : ManagerBase, IManager
     {
-        private global::Core.Providers.Devices.IOnvifCameraProvider onvifCameraProvider;
+        private IOnvifCameraProvider onvifCameraProvider;
 
         public void Init(ManagerConfig config, Dictionary<string, IProvider> providers)
         {

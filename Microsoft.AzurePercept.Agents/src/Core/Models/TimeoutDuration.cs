@@ -7,7 +7,7 @@ namespace Core.Models
 {
     public class TimeoutDuration
     {
-        public System.UInt32 duration { get; set; }
+        public uint duration { get; set; }
 
         public TimeoutDuration()
         {
