@@ -1,4 +1,5 @@
 using Microsoft.AzurePercept.Agents.Common;
+using Microsoft.AzurePercept.Agents.Core.Models;
 using Microsoft.AzurePercept.Agents.Core.Providers;
 using Microsoft.AzurePercept.Agents.Core.Providers.Devices;
 using System.Collections.Generic;
@@ -9,13 +10,13 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
 {
     public class ManagerBase
     {
-        protected global::Core.Providers.Devices.IOnvifCameraProvider GetOnvifCameraProvider(ManagerConfig config, Dictionary<string, IProvider> providers)
+        protected IOnvifCameraProvider GetOnvifCameraProvider(ManagerConfig config, Dictionary<string, IProvider> providers)
         {
-            if (config.Properties.ContainsKey("providers.cameras.onvifCamera"))
+            if (config.Properties.ContainsKey(Lexicon.ProviderOnvifCamera))
             {
-                if (providers.ContainsKey(config.Properties["providers.cameras.onvifCamera"]))
+                if (providers.ContainsKey(config.Properties[Lexicon.ProviderOnvifCamera]))
                 {
-                    return providers[config.Properties["providers.cameras.onvifCamera"]] as global::Core.Providers.Devices.IOnvifCameraProvider;
+                    return providers[config.Properties[Lexicon.ProviderOnvifCamera]] as IOnvifCameraProvider;
                 }
                 else
                 {
@@ -31,11 +32,11 @@ namespace Microsoft.AzurePercept.Agents.Core.Managers
 
         protected IDeviceInformationProvider GetDeviceInformationProvider(ManagerConfig config, Dictionary<string, IProvider> providers)
         {
-            if (config.Properties.ContainsKey("providers.devices.deviceInformation"))
+            if (config.Properties.ContainsKey(Lexicon.ProviderDeviceInformation))
             {
-                if (providers.ContainsKey(config.Properties["providers.devices.deviceInformation"]))
+                if (providers.ContainsKey(config.Properties[Lexicon.ProviderDeviceInformation]))
                 {
-                    return providers[config.Properties["providers.devices.deviceInformation"]] as IDeviceInformationProvider;
+                    return providers[config.Properties[Lexicon.ProviderDeviceInformation]] as IDeviceInformationProvider;
                 }
                 else
                 {
